@@ -231,6 +231,7 @@ namespace MelneTo.Common.SetupUtility
                                     process.Kill();
                                 }
                             }
+                            exitCode = 0;
                         }
                         catch
                         {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
@@ -83,6 +84,25 @@ namespace Tests
             }
             Assert.Null(Registry.ClassesRoot.OpenSubKey(ClassKey));
             Assert.Null(Registry.ClassesRoot.OpenSubKey("Sample.ComClass"));
+        }
+
+        [Fact]
+        public void StopApplicationEndsTheProgramsOfThatPath()
+        {
+            string sleep = TempCopy("/bin/sleep");
+            Process process = Process.Start(sleep, "600");
+            Assert.Equal(0, Run("/stopapplication", sleep));
+            Assert.True(process.WaitForExit(10000));
+            Assert.Equal(0, Run("/stopapplication", sleep + ".none"));
+        }
+
+        // A copy in a folder of its own, so that no other process or test shares its path.
+        private static string TempCopy(string file)
+        {
+            string copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), Path.GetFileName(file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+            return copy;
         }
     }
 }
