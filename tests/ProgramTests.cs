@@ -96,12 +96,23 @@ namespace Tests
             Assert.Equal(0, Run("/stopapplication", sleep + ".none"));
         }
 
+[Fact]
+        public void AllowFullAccessOpensTheFileToEveryone()
+        {
+            string file = Path.GetTempFileName();
+            Exec("chmod", "600 " + file, out _);
+            Assert.Equal(0, Run("/allowfullaccess", file));
+            Exec("stat", "-c %a " + file, out string mode);
+            Assert.Equal("777", mode.Trim());
+            Assert.Equal(Failed, Run("/allowfullaccess", file + ".none"));
+        }
+
         // A copy in a folder of its own, so that no other process or test shares its path.
         private static string TempCopy(string file)
         {
             string copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), Path.GetFileName(file));
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
+            System.IO.File.Copy(file, copy);
             return copy;
         }
     }

@@ -1,0 +1,35 @@
+// Stand-in for System.IO.File's access control calls, which throw PlatformNotSupportedException
+// under Mono. It sits in the global namespace, where Program's name lookup finds it before the
+// File that "using System.IO" brings. Everyone's full control becomes the Unix mode a+rwx.
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+public static class File
+{
+    public static FileSecurity GetAccessControl(string path)
+    {
+        if (!System.IO.File.Exists(path))
+        {
+            throw new FileNotFoundException("No such file.", path);
+        }
+        return new FileSecurity();
+    }
+
+    public static void SetAccessControl(string path, FileSecurity fileSecurity)
+    {
+        foreach (FileSystemAccessRule rule in fileSecurity.GetAccessRules(true, false, typeof(NTAccount)))
+        {
+            if (rule.AccessControlType == AccessControlType.Allow && rule.IdentityReference.Value == "Everyone"
+                && (rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl
+                && chmod(path, 0x1FF) != 0)
+            {
+                throw new IOException("chmod failed on " + path + ".");
+            }
+        }
+    }
+
+    [DllImport("libc")]
+    private static extern int chmod(string path, int mode);
+}
