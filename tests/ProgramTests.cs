@@ -107,6 +107,16 @@ namespace Tests
             Assert.Equal(Failed, Run("/allowfullaccess", file + ".none"));
         }
 
+[Fact]
+        public void NativeImageInstallAndRemove()
+        {
+            string copy = TempCopy(SamplePath);
+            Assert.Equal(0, Run("/nativeimageinstall", copy));
+            Assert.True(System.IO.File.Exists(copy + ".so"));
+            Assert.Equal(0, Run("/nativeimageremove", copy));
+            Assert.False(System.IO.File.Exists(copy + ".so"));
+        }
+
         // A copy in a folder of its own, so that no other process or test shares its path.
         private static string TempCopy(string file)
         {
