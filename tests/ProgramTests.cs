@@ -117,6 +117,19 @@ namespace Tests
             Assert.False(System.IO.File.Exists(copy + ".so"));
         }
 
+[Fact]
+        public void EmbeddedInstallerRunsAndRollsBack()
+        {
+            string log = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("SAMPLE_LOG", log);
+            Assert.Equal(0, Run("/runembeddedinstaller", SamplePath));
+            Assert.Equal(0, Run("/runembeddeduninstaller", SamplePath));
+            Environment.SetEnvironmentVariable("SAMPLE_FAIL", "1");
+            Assert.Equal(Failed, Run("/runembeddedinstaller", SamplePath));
+            Environment.SetEnvironmentVariable("SAMPLE_FAIL", null);
+            Assert.Equal("install commit uninstall install rollback ", System.IO.File.ReadAllText(log));
+        }
+
         // A copy in a folder of its own, so that no other process or test shares its path.
         private static string TempCopy(string file)
         {

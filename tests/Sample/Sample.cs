@@ -50,7 +50,7 @@ namespace Sample
 
         private static void Record(string step)
         {
-            File.AppendAllText(Environment.GetEnvironmentVariable("SAMPLE_LOG"), step + "\n");
+            File.AppendAllText(Environment.GetEnvironmentVariable("SAMPLE_LOG"), step + " ");
         }
     }
 }

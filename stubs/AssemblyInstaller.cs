@@ -1,0 +1,69 @@
+// Stand-in for System.Configuration.Install.AssemblyInstaller, whose methods return at once under
+// Mono: it runs the assembly's RunInstaller(true) installers through Mono's real Installer and
+// InstallContext. It does not derive from Installer, so Program sees one type of this name.
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace System.Configuration.Install
+{
+    public class AssemblyInstaller
+    {
+        private readonly string path;
+        private readonly string[] commandLine;
+        private readonly List<Installer> installers;
+
+        public AssemblyInstaller(string fileName, string[] commandLine)
+        {
+            path = Path.GetFullPath(fileName);
+            this.commandLine = commandLine;
+            installers = Assembly.LoadFrom(path).GetExportedTypes()
+                .Where(type => typeof(Installer).IsAssignableFrom(type) && !type.IsAbstract
+                    && type.GetCustomAttribute<RunInstallerAttribute>()?.RunInstaller == true)
+                .Select(type => (Installer)Activator.CreateInstance(type)).ToList();
+        }
+
+        public bool UseNewContext { get; set; }
+
+        public void Install(IDictionary savedState)
+        {
+            Run(savedState, (installer, state) => installer.Install(state));
+        }
+
+        public void Commit(IDictionary savedState)
+        {
+            Run(savedState, (installer, state) => installer.Commit(state));
+        }
+
+        public void Rollback(IDictionary savedState)
+        {
+            installers.Reverse();
+            Run(savedState, (installer, state) => installer.Rollback(state));
+        }
+
+        public void Uninstall(IDictionary savedState)
+        {
+            Run(savedState, (installer, state) => installer.Uninstall(state));
+        }
+
+        // Each installer keeps its own state, nested in savedState under its type's name.
+        private void Run(IDictionary savedState, Action<Installer, IDictionary> step)
+        {
+            foreach (Installer installer in installers)
+            {
+                if (UseNewContext)
+                {
+                    // Mono's InstallContext throws on the null command line that Program passes.
+                    installer.Context = new InstallContext(null, commandLine ?? new string[0]);
+                    installer.Context.Parameters["assemblypath"] = path;
+                }
+                string key = installer.GetType().FullName;
+                savedState[key] = savedState[key] ?? new Hashtable();
+                step(installer, (IDictionary)savedState[key]);
+            }
+        }
+    }
+}
