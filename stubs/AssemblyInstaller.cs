@@ -1,8 +1,6 @@
-// Stand-in for System.Configuration.Install.AssemblyInstaller, whose methods return at once under
-// Mono: it runs the assembly's RunInstaller(true) installers through Mono's real Installer and
-// InstallContext. It does not derive from Installer, so Program sees one type of this name.
+// Stand-in for System.Configuration.Install.AssemblyInstaller, which runs nothing under Mono. It
+// derives from no Installer, so that Program sees one type of this name.
 using System.Collections;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -14,16 +12,17 @@ namespace System.Configuration.Install
     {
         private readonly string path;
         private readonly string[] commandLine;
-        private readonly List<Installer> installers;
+        private readonly Installer[] installers;
 
         public AssemblyInstaller(string fileName, string[] commandLine)
         {
             path = Path.GetFullPath(fileName);
-            this.commandLine = commandLine;
+            // Mono's InstallContext throws on the null command line that Program passes.
+            this.commandLine = commandLine ?? new string[0];
             installers = Assembly.LoadFrom(path).GetExportedTypes()
                 .Where(type => typeof(Installer).IsAssignableFrom(type) && !type.IsAbstract
                     && type.GetCustomAttribute<RunInstallerAttribute>()?.RunInstaller == true)
-                .Select(type => (Installer)Activator.CreateInstance(type)).ToList();
+                .Select(type => (Installer)Activator.CreateInstance(type)).ToArray();
         }
 
         public bool UseNewContext { get; set; }
@@ -40,7 +39,7 @@ namespace System.Configuration.Install
 
         public void Rollback(IDictionary savedState)
         {
-            installers.Reverse();
+            Array.Reverse(installers);
             Run(savedState, (installer, state) => installer.Rollback(state));
         }
 
@@ -56,8 +55,7 @@ namespace System.Configuration.Install
             {
                 if (UseNewContext)
                 {
-                    // Mono's InstallContext throws on the null command line that Program passes.
-                    installer.Context = new InstallContext(null, commandLine ?? new string[0]);
+                    installer.Context = new InstallContext(null, commandLine);
                     installer.Context.Parameters["assemblypath"] = path;
                 }
                 string key = installer.GetType().FullName;

@@ -1,6 +1,5 @@
-// Stand-in for System.IO.File's access control calls, which throw PlatformNotSupportedException
-// under Mono. It sits in the global namespace, where Program's name lookup finds it before the
-// File that "using System.IO" brings. Everyone's full control becomes the Unix mode a+rwx.
+// Stand-in for File's access control calls, which throw under Mono. Program's name lookup finds
+// this global type before System.IO's. Everyone's full control becomes the Unix mode a+rwx.
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
@@ -12,7 +11,7 @@ public static class File
     {
         if (!System.IO.File.Exists(path))
         {
-            throw new FileNotFoundException("No such file.", path);
+            throw new FileNotFoundException("No file.", path);
         }
         return new FileSecurity();
     }
@@ -22,10 +21,9 @@ public static class File
         foreach (FileSystemAccessRule rule in fileSecurity.GetAccessRules(true, false, typeof(NTAccount)))
         {
             if (rule.AccessControlType == AccessControlType.Allow && rule.IdentityReference.Value == "Everyone"
-                && (rule.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl
-                && chmod(path, 0x1FF) != 0)
+                && rule.FileSystemRights.HasFlag(FileSystemRights.FullControl) && chmod(path, 0x1FF) != 0)
             {
-                throw new IOException("chmod failed on " + path + ".");
+                throw new IOException("chmod failed.");
             }
         }
     }

@@ -1,7 +1,5 @@
-// Stand-in for System.EnterpriseServices.Internal.Publish, whose methods throw
-// NotImplementedException under Mono: the GAC is Mono's, through gacutil, and COM registration
-// writes the keys that Windows would into Mono's registry, which it keeps in files.
-using System.Collections.Generic;
+// Stand-in for System.EnterpriseServices.Internal.Publish, which throws under Mono: the GAC through
+// Mono's gacutil, and COM registration as the keys that Windows writes, in Mono's registry.
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -46,14 +44,14 @@ namespace System.EnterpriseServices.Internal
             }
         }
 
-        // Marshal.IsTypeVisibleFromCom throws under Mono, so a type's own ComVisible, else its
-        // assembly's, decides. Mono gives a type without a Guid attribute an empty GUID.
-        private static IEnumerable<Type> ComClasses(Assembly assembly)
+        // Mono's Marshal.IsTypeVisibleFromCom throws, so a type's own ComVisible, else its
+        // assembly's, decides. Mono gives a type without a Guid an empty one.
+        private static Type[] ComClasses(Assembly assembly)
         {
             ComVisibleAttribute visible = assembly.GetCustomAttribute<ComVisibleAttribute>();
             return assembly.GetExportedTypes().Where(type => !type.IsAbstract && type.GUID != Guid.Empty
                 && type.GetConstructor(Type.EmptyTypes) != null
-                && (type.GetCustomAttribute<ComVisibleAttribute>(false) ?? visible)?.Value != false);
+                && (type.GetCustomAttribute<ComVisibleAttribute>(false) ?? visible)?.Value != false).ToArray();
         }
 
         private static void Gacutil(string arguments)
@@ -62,7 +60,7 @@ namespace System.EnterpriseServices.Internal
             gacutil.WaitForExit();
             if (gacutil.ExitCode != 0)
             {
-                throw new InvalidOperationException("gacutil " + arguments + " failed.");
+                throw new InvalidOperationException("gacutil failed.");
             }
         }
     }

@@ -1,6 +1,5 @@
-/* Stand-in for mscoree.dll's GetCORSystemDirectory, which names the folder where Program finds
-   ngen.exe: here the folder of this library, beside SetupUtility.exe, ending with '/', as the
-   UTF-16 that Mono marshals an LPWStr StringBuilder as. Only ASCII paths come out whole. */
+/* Stand-in for mscoree.dll's GetCORSystemDirectory: the folder of this library, where ngen.exe
+   lies, ending with '/', in the UTF-16 of an LPWStr. Only ASCII paths come out whole. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <string.h>

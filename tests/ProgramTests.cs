@@ -1,15 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
 {
-    // Each test runs SetupUtility.exe under Mono as an installer would, since its Main ends in
-    // Environment.Exit. The tests share the GAC, the registry and the environment, so they stay in
-    // one class, which xunit runs one test at a time.
+    // Main ends in Environment.Exit, so each test runs SetupUtility.exe. One class, which xunit runs
+    // one test at a time, as the tests share the GAC, the registry and the environment.
     public class ProgramTests
     {
         // The exit code -1, as a Unix process reports it.
@@ -18,20 +16,27 @@ namespace Tests
         private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string SamplePath = Path.Combine(Folder, "Sample.dll");
 
+        // Output stays unread: a service that it starts would hold a pipe open.
         private static int Run(params string[] args)
         {
-            return Exec("mono", "\"" + Path.Combine(Folder, "SetupUtility.exe") + "\" " + string.Join(" ", args), out _);
+            string arguments = "\"" + Path.Combine(Folder, "SetupUtility.exe") + "\" " + string.Join(" ", args);
+            Process process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false });
+            process.WaitForExit();
+            return process.ExitCode;
         }
 
-        private static int Exec(string program, string arguments, out string output)
+        private static string Output(string program, string arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process process = Process.Start(start))
-            {
-                output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return process.ExitCode;
-            }
+            return Process.Start(start).StandardOutput.ReadToEnd();
+        }
+
+        // A copy at a path that no other process shares.
+        private static string TempCopy(string file)
+        {
+            string copy = Path.GetTempFileName();
+            System.IO.File.Copy(file, copy, true);
+            return copy;
         }
 
         [Fact]
@@ -48,32 +53,29 @@ namespace Tests
             try
             {
                 Assert.Equal(0, Run("/GacInstall", SamplePath));
-                Exec("gacutil", "-l Sample", out string listed);
-                Assert.Contains("Sample, Version=", listed);
+                Assert.Contains("Sample, Version=", Output("gacutil", "-l Sample"));
             }
             finally
             {
                 Assert.Equal(0, Run("/gacremove", SamplePath));
             }
-            Exec("gacutil", "-l Sample", out string left);
-            Assert.DoesNotContain("Sample, Version=", left);
+            Assert.DoesNotContain("Sample, Version=", Output("gacutil", "-l Sample"));
             Assert.Equal(Failed, Run("/gacinstall", typeof(ProgramTests).Assembly.Location));
         }
 
         [Fact]
         public void RegisterAndUnregisterAssembly()
         {
-            const string ClassKey = @"CLSID\{5B1C4A8E-2F0D-4C1B-9E7A-3D6F8A0B1C2D}";
+            const string Clsid = "{5B1C4A8E-2F0D-4C1B-9E7A-3D6F8A0B1C2D}";
             try
             {
                 Assert.Equal(0, Run("/registerassembly", SamplePath));
-                using (RegistryKey server = Registry.ClassesRoot.OpenSubKey(ClassKey + @"\InprocServer32"))
-                {
-                    Assert.Equal("Sample.ComClass", server.GetValue("Class"));
-                }
+                // Keys that are read are closed, else Mono shows them here after they are deleted.
+                using (RegistryKey server = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + Clsid + @"\InprocServer32"))
                 using (RegistryKey progId = Registry.ClassesRoot.OpenSubKey(@"Sample.ComClass\CLSID"))
                 {
-                    Assert.Equal("{5B1C4A8E-2F0D-4C1B-9E7A-3D6F8A0B1C2D}", progId.GetValue(""));
+                    Assert.Equal("Sample.ComClass", server.GetValue("Class"));
+                    Assert.Equal(Clsid, progId.GetValue(""));
                 }
                 // A class that is ComVisible(false) by its own attribute stays out.
                 Assert.Null(Registry.ClassesRoot.OpenSubKey(@"CLSID\{7E2D5B9F-3A1E-4D2C-8F6B-4E7A9B1C2D3E}"));
@@ -82,7 +84,7 @@ namespace Tests
             {
                 Assert.Equal(0, Run("/unregisterassembly", SamplePath));
             }
-            Assert.Null(Registry.ClassesRoot.OpenSubKey(ClassKey));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(@"CLSID\" + Clsid));
             Assert.Null(Registry.ClassesRoot.OpenSubKey("Sample.ComClass"));
         }
 
@@ -96,18 +98,17 @@ namespace Tests
             Assert.Equal(0, Run("/stopapplication", sleep + ".none"));
         }
 
-[Fact]
+        [Fact]
         public void AllowFullAccessOpensTheFileToEveryone()
         {
             string file = Path.GetTempFileName();
-            Exec("chmod", "600 " + file, out _);
+            Output("chmod", "600 " + file);
             Assert.Equal(0, Run("/allowfullaccess", file));
-            Exec("stat", "-c %a " + file, out string mode);
-            Assert.Equal("777", mode.Trim());
+            Assert.Equal("777\n", Output("stat", "-c %a " + file));
             Assert.Equal(Failed, Run("/allowfullaccess", file + ".none"));
         }
 
-[Fact]
+        [Fact]
         public void NativeImageInstallAndRemove()
         {
             string copy = TempCopy(SamplePath);
@@ -117,7 +118,7 @@ namespace Tests
             Assert.False(System.IO.File.Exists(copy + ".so"));
         }
 
-[Fact]
+        [Fact]
         public void EmbeddedInstallerRunsAndRollsBack()
         {
             string log = Path.GetTempFileName();
@@ -130,13 +131,30 @@ namespace Tests
             Assert.Equal("install commit uninstall install rollback ", System.IO.File.ReadAllText(log));
         }
 
-        // A copy in a folder of its own, so that no other process or test shares its path.
-        private static string TempCopy(string file)
+        [Fact]
+        public void StartAndStopService()
         {
-            string copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), Path.GetFileName(file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            System.IO.File.Copy(file, copy);
-            return copy;
+            const string Key = @"SYSTEM\CurrentControlSet\Services\SetupUtilityTest";
+            string sleep = TempCopy("/bin/sleep");
+            RegistryKey service = Registry.LocalMachine.CreateSubKey(Key);
+            service.SetValue("ImagePath", "\"" + sleep + "\" 600");
+            // Mono writes the key to its files later unless asked.
+            service.Flush();
+            try
+            {
+                Assert.Equal(0, Run("/startservice", "SetupUtilityTest"));
+                // pgrep passes over a zombie, whose command line is empty.
+                Assert.NotEmpty(Output("pgrep", "-f " + sleep));
+                Assert.Equal(Failed, Run("/startservice", "SetupUtilityTest"));
+                Assert.Equal(0, Run("/stopservice", "SetupUtilityTest"));
+                Assert.Empty(Output("pgrep", "-f " + sleep));
+                Assert.Equal(Failed, Run("/stopservice", "SetupUtilityTest"));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(Key);
+            }
+            Assert.Equal(Failed, Run("/startservice", "SetupUtilityTest"));
         }
     }
 }

@@ -1,4 +1,3 @@
-// The input of the tests: a signed library with COM classes and an embedded installer.
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -13,14 +12,12 @@ namespace Sample
     {
     }
 
-    // Its own ComVisible(false) keeps it out of the registry.
     [Guid("7E2D5B9F-3A1E-4D2C-8F6B-4E7A9B1C2D3E"), ComVisible(false)]
     public class HiddenClass
     {
     }
 
-    // Appends each step it runs to the file that SAMPLE_LOG names; Install fails when SAMPLE_FAIL
-    // is set.
+    // Appends each step to the file that SAMPLE_LOG names; Install fails when SAMPLE_FAIL is set.
     [RunInstaller(true)]
     public class SampleInstaller : Installer
     {
@@ -29,7 +26,7 @@ namespace Sample
             Record("install");
             if (Environment.GetEnvironmentVariable("SAMPLE_FAIL") != null)
             {
-                throw new InstallException("Install was asked to fail.");
+                throw new InstallException("Asked to fail.");
             }
         }
 
