@@ -39,8 +39,7 @@ namespace System.Configuration.Install
 
         public void Rollback(IDictionary savedState)
         {
-            Array.Reverse(installers);
-            Run(savedState, (installer, state) => installer.Rollback(state));
+            Run(savedState, (installer, state) => installer.Rollback(state), true);
         }
 
         public void Uninstall(IDictionary savedState)
@@ -49,9 +48,9 @@ namespace System.Configuration.Install
         }
 
         // Each installer keeps its own state, nested in savedState under its type's name.
-        private void Run(IDictionary savedState, Action<Installer, IDictionary> step)
+        private void Run(IDictionary savedState, Action<Installer, IDictionary> step, bool reverse = false)
         {
-            foreach (Installer installer in installers)
+            foreach (Installer installer in reverse ? installers.Reverse() : installers)
             {
                 if (UseNewContext)
                 {
