@@ -84,7 +84,7 @@ namespace MelneTo.Common.SetupUtility
                         pe.WindowStyle = ProcessWindowStyle.Hidden;
                         pe.UseShellExecute = false;
                         pe.CreateNoWindow = true;
-                        Process pr = System.Diagnostics.Process.Start(pe);
+                        Process pr = Process.Start(pe);
                         pr.WaitForExit();
                         // Success here means only that ngen was started and has exited; its own
                         // exit code is not read.
@@ -103,7 +103,7 @@ namespace MelneTo.Common.SetupUtility
                         pe2.WindowStyle = ProcessWindowStyle.Hidden;
                         pe2.UseShellExecute = false;
                         pe2.CreateNoWindow = true;
-                        Process pr2 = System.Diagnostics.Process.Start(pe2);
+                        Process pr2 = Process.Start(pe2);
                         pr2.WaitForExit();
                         exitCode = 0;
                         break;
