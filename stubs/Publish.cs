@@ -25,7 +25,7 @@ namespace System.EnterpriseServices.Internal
             Assembly assembly = Assembly.LoadFrom(AssemblyPath);
             foreach (Type type in ComClasses(assembly))
             {
-                string clsid = type.GUID.ToString("B").ToUpper();
+                string clsid = Clsid(type);
                 RegistryKey server = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid + @"\InprocServer32");
                 server.SetValue("", "mscoree.dll");
                 server.SetValue("Class", type.FullName);
@@ -39,9 +39,14 @@ namespace System.EnterpriseServices.Internal
         {
             foreach (Type type in ComClasses(Assembly.LoadFrom(AssemblyPath)))
             {
-                Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + type.GUID.ToString("B").ToUpper(), false);
+                Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + Clsid(type), false);
                 Registry.ClassesRoot.DeleteSubKeyTree(Marshal.GenerateProgIdForType(type), false);
             }
+        }
+
+        private static string Clsid(Type type)
+        {
+            return type.GUID.ToString("B").ToUpper();
         }
 
         // Mono's Marshal.IsTypeVisibleFromCom throws, so a type's own ComVisible, else its
